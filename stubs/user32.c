@@ -26,7 +26,7 @@ intptr_t CreateStandInWindow(WindowProc proc)
 
 uint32_t GetWindowThreadProcessId(intptr_t hWnd, uint32_t *processId)
 {
-    /* Every stand-in window lives in this process, on its one CAD thread. */
+    /* Every stand-in window lives in this process; its id stands for the thread's too. */
     *processId = IsWindow(hWnd) ? (uint32_t)getpid() : 0;
     return *processId;
 }
