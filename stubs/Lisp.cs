@@ -53,7 +53,7 @@ namespace CadStub
                 { "STRCAT", args => string.Concat(args.Select((value, i) => Arg<string>(args, i, "stringp"))) },
                 { "CHR", args => ((char)Arg<int>(args, 0, "fixnump")).ToString() },
                 { "READ", args => { object form; new Reader(Arg<string>(args, 0, "stringp")).TryRead(out form); return form; } },
-                { "EVAL", args => Eval(args.Count > 0 ? args[0] : null) },
+                { "EVAL", args => Eval(Nth(args, 0)) },
                 { "VL-CATCH-ALL-APPLY", CatchAllApply },
                 { "VL-CATCH-ALL-ERROR-P", args => args.Count > 0 && args[0] is Exception ? T : null },
                 { "VL-CATCH-ALL-ERROR-MESSAGE", args => Arg<Exception>(args, 0, "vl-catch-all-apply-error").Message }
@@ -90,7 +90,7 @@ namespace CadStub
             switch (head == null ? "" : head.Name)
             {
                 case "QUOTE":
-                    return list.Count > 1 ? list[1] : null;
+                    return Nth(list, 1);
                 case "SETQ":
                     object assigned = null;
                     for (int i = 1; i + 1 < list.Count; i += 2)
@@ -102,9 +102,9 @@ namespace CadStub
                 case "PROGN":
                     return Progn(list, 1);
                 case "IF":
-                    if (Eval(list.Count > 1 ? list[1] : null) != null)
-                        return Eval(list.Count > 2 ? list[2] : null);
-                    return Eval(list.Count > 3 ? list[3] : null);
+                    if (Eval(Nth(list, 1)) != null)
+                        return Eval(Nth(list, 2));
+                    return Eval(Nth(list, 3));
                 case "LAMBDA":
                     return list;
             }
@@ -177,8 +177,8 @@ namespace CadStub
         {
             try
             {
-                List<object> callArgs = (args.Count > 1 ? args[1] as List<object> : null) ?? new List<object>();
-                return Apply(args.Count > 0 ? args[0] : null, callArgs);
+                List<object> callArgs = Nth(args, 1) as List<object> ?? new List<object>();
+                return Apply(Nth(args, 0), callArgs);
             }
             catch (Exception ex)
             {
@@ -216,9 +216,17 @@ namespace CadStub
             return args[0];
         }
 
+        /// <summary>
+        /// The list's item at index, or nil past its end, as a missing argument reads.
+        /// </summary>
+        private static object Nth(List<object> list, int index)
+        {
+            return index < list.Count ? list[index] : null;
+        }
+
         private static TValue Arg<TValue>(List<object> args, int index, string predicate)
         {
-            object value = index < args.Count ? args[index] : null;
+            object value = Nth(args, index);
             if (value is TValue) return (TValue)value;
             throw new LispException("bad argument type: " + predicate + " " + Print(value, true));
         }
