@@ -75,14 +75,15 @@ namespace CadRotHelper
                 IBindCtx ctx;
                 CreateBindCtx(0, out ctx);
                 string name;
-                monikers[0].GetDisplayName(ctx, null, out name);
+                // An entry that cannot give its name, such as one of an ended process, is skipped.
+                try { monikers[0].GetDisplayName(ctx, null, out name); } catch { continue; }
 
                 // Exact, case-sensitive match on the display name. The first match with a non-null
                 // object wins.
                 if (name == moniker)
                 {
-                    object comObj;
-                    rot.GetObject(monikers[0], out comObj);
+                    object comObj = null;
+                    try { rot.GetObject(monikers[0], out comObj); } catch {}
                     if (comObj != null)
                     {
                         dynamic cad = comObj;
@@ -239,13 +240,14 @@ namespace CadRotHelper
                     // Written in the ANSI code page, the same one used for the wrapper file below.
                     File.WriteAllText(userFilePath, code, Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage));
 
-                    // This wrapper opens the result file before loading, catches any load error
-                    // and writes either the value or "ERROR:" plus the message. Backslashes are
+                    // This wrapper catches any load error and opens the result file only after
+                    // the load, so the poll below cannot find it before the value is known. It
+                    // writes either the value or "ERROR:" plus the message. Backslashes are
                     // doubled because a LISP string treats "\" as an escape.
                     string cmdLisp = "(progn"
-                        + "(setq f(open \"" + resultFilePath.Replace("\\", "\\\\") + "\" \"w\"))"
                         + "(setq r(vl-catch-all-apply '(lambda ()"
                         + "(load \"" + userFilePath.Replace("\\", "\\\\") + "\"))))"
+                        + "(setq f(open \"" + resultFilePath.Replace("\\", "\\\\") + "\" \"w\"))"
                         + "(if (vl-catch-all-error-p r)"
                         + "(princ(strcat \"ERROR:\"(vl-catch-all-error-message r)) f)"
                         + "(princ r f))"

@@ -52,6 +52,8 @@ test('RotSendWithResult answers the value of the code', async (t) => {
   await t.test('through .lsp files in a trusted path', async () => {
     const { key } = await connect();
     assert.deepStrictEqual(await lisp(key, '(strcat "a" "b")'), { success: true, result: 'ab' });
+    // The result file is opened after the code has run, so code that sets f leaves it alone.
+    assert.deepStrictEqual(await lisp(key, '(setq f 5)'), { success: true, result: '5' });
     assert.deepStrictEqual(await lisp(key, '(foo)'), { success: false, error: 'no function definition: FOO' });
   });
 
