@@ -518,15 +518,17 @@ namespace CadRotHelper
 
                 if (platform == "ZWCAD")
                 {
-                    var resultDict = new Dictionary<string, object>();
-                    resultDict.Add("isBusy", !cad.GetZcadState().IsQuiescent);
-                    return Task.FromResult<object>(resultDict);
+                    return Task.FromResult<object>(new Dictionary<string, object>
+                    {
+                        { "isBusy", !cad.GetZcadState().IsQuiescent }
+                    });
                 }
                 else
                 {
-                    var resultDict = new Dictionary<string, object>();
-                    resultDict.Add("isBusy", !cad.GetAcadState().IsQuiescent);
-                    return Task.FromResult<object>(resultDict);
+                    return Task.FromResult<object>(new Dictionary<string, object>
+                    {
+                        { "isBusy", !cad.GetAcadState().IsQuiescent }
+                    });
                 }
             }
             catch
