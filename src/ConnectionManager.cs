@@ -91,7 +91,7 @@ namespace CadRotHelper
 
                         string detectedPlatform = DetectPlatform(cad);
                         string version = "";
-                        try { version = (string)cad.Version.ToString(); } catch {}
+                        try { version = cad.Version.ToString(); } catch {}
 
                         int hwndInt = 0;
                         // The window handle is needed for the process id. If HWND is missing, pid
@@ -190,7 +190,7 @@ namespace CadRotHelper
             string key = (string)input.key;
             string code = (string)input.code;
             // A null encoding becomes "", which means detect it from the bytes.
-            string encoding = (string)(input.encoding ?? "").ToString();
+            string encoding = (input.encoding ?? "").ToString();
 
             string resultFilePath = null;
             string cmdFilePath = null;
@@ -762,7 +762,7 @@ namespace CadRotHelper
         public Task<object> RotOpenDoc(dynamic input)
         {
             string key = (string)input.key;
-            string filePath = (string)(input.filePath ?? "").ToString();
+            string filePath = (input.filePath ?? "").ToString();
 
             object cadApp;
             if (!_connections.TryGetValue(key, out cadApp))
@@ -823,7 +823,7 @@ namespace CadRotHelper
         public Task<object> RotSaveDoc(dynamic input)
         {
             string key = (string)input.key;
-            string filePath = (string)(input.filePath ?? "").ToString();
+            string filePath = (input.filePath ?? "").ToString();
 
             object cadApp;
             if (!_connections.TryGetValue(key, out cadApp))
