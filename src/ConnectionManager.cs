@@ -264,7 +264,7 @@ namespace CadRotHelper
                     {
                         doc.SendCommand(chunk + "\n");
                         // Short pause between chunks sent to the command line.
-                        System.Threading.Thread.Sleep(10);
+                        Thread.Sleep(10);
                     }
                 }
 
@@ -273,7 +273,7 @@ namespace CadRotHelper
                 int maxWait = 10;
                 while (maxWait > 0 && !File.Exists(resultFilePath))
                 {
-                    System.Threading.Thread.Sleep(200);
+                    Thread.Sleep(200);
                     maxWait--;
                 }
 
@@ -314,7 +314,7 @@ namespace CadRotHelper
                         }
                         catch (IOException)
                         {
-                            System.Threading.Thread.Sleep(200);
+                            Thread.Sleep(200);
                             readRetries--;
                         }
                     }
