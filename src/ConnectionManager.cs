@@ -374,7 +374,7 @@ namespace CadRotHelper
                 // A non-string value is treated the same as an empty list.
                 current = doc.GetVariable("TRUSTEDPATHS") as string ?? "";
             }
-            catch (Exception ex)
+            catch
             {
                 // False sends the caller to the chunked path.
                 return false;
@@ -394,7 +394,7 @@ namespace CadRotHelper
                 doc.SetVariable("TRUSTEDPATHS", newVal);
                 return true;
             }
-            catch (Exception ex)
+            catch
             {
                 return false;
             }
