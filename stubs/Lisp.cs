@@ -55,7 +55,7 @@ namespace CadStub
                 { "READ", args => { object form; new Reader(Arg<string>(args, 0, "stringp")).TryRead(out form); return form; } },
                 { "EVAL", args => Eval(Nth(args, 0)) },
                 { "VL-CATCH-ALL-APPLY", CatchAllApply },
-                { "VL-CATCH-ALL-ERROR-P", args => args.Count > 0 && args[0] is Exception ? T : null },
+                { "VL-CATCH-ALL-ERROR-P", args => Nth(args, 0) is Exception ? T : null },
                 { "VL-CATCH-ALL-ERROR-MESSAGE", args => Arg<Exception>(args, 0, "vl-catch-all-apply-error").Message }
             };
         }
